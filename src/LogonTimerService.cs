@@ -40,8 +40,8 @@ namespace LogonTimerService
         public static string getCurrentPath()
         {
             String path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase); ;
-            path = path.Replace(@"file:\", "");
-            return path + "\\";
+            path = path.Replace(@"file:\", "").Replace("file:", "");
+            return path + System.IO.Path.DirectorySeparatorChar;
         }
 
         /**************************************************
@@ -166,7 +166,7 @@ namespace LogonTimerService
 
 
 
-            if (u.dailyUsage > u.actualDailyUsageLimit)
+            if (u.dailyUsage >= u.actualDailyUsageLimit)
             {
                 code = (int)EVENTID.EXCEED_DAILYLIMIT;
                 msg += "\r\nDaily limit exceeded";
@@ -406,6 +406,7 @@ namespace LogonTimerService
                     nextLine += "\r\nID for this session change is " + ownerName;
                 else
                 {
+                    timer1.Start();
                     base.OnSessionChange(changeDescription);
                     return;
                 }
@@ -429,6 +430,7 @@ namespace LogonTimerService
                     
                     nextLine += "\r\n" + idName + " is not in supervised list, return OnSessionChange";
                     EventLog.WriteEntry(EVENT_LOG_SRC, nextLine, System.Diagnostics.EventLogEntryType.Information, (int)EVENTID.SESSIONCHANGE);
+                    timer1.Start();
                     base.OnSessionChange(changeDescription);
 
                     return;

@@ -139,9 +139,7 @@ namespace LogonTimerService {
             int result;
             if (sessionID == -1)
                 return;
-            // Messages are only sent while usage is being counted for this user.
-            if (ifCountUsage)
-                WTSSendMessage(IntPtr.Zero, sessionID, title, title.Length * Marshal.SystemDefaultCharSize, message, message.Length * Marshal.SystemDefaultCharSize, 0, 10/*second timeout*/, out result, false); // for no wait(async), last param should be false
+            WTSSendMessage(IntPtr.Zero, sessionID, title, title.Length * Marshal.SystemDefaultCharSize, message, message.Length * Marshal.SystemDefaultCharSize, 0, 10/*second timeout*/, out result, false); // for no wait(async), last param should be false
         }
         public static List<MyUser> ReadUserInfo() {
             List<MyUser> users = new List<MyUser>();
