@@ -7,6 +7,7 @@
 using System;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.ServiceProcess;
 
 namespace ServiceControlManager
@@ -96,6 +97,11 @@ namespace ServiceControlManager
             return true;
         }
 
+        // Ends the process as the SCM does, without Mono's finalizers: the one of an EventLog that
+        // still watches a local log throws ObjectDisposedException at exit.
+        [DllImport("libc")]
+        static extern void _exit(int status);
+
         static void Main(string[] args)
         {
             ServiceBase service = Load(args.Length > 0 ? args[0] : AppDomain.CurrentDomain.BaseDirectory + "LogonTimerService.exe")[0];
@@ -106,7 +112,7 @@ namespace ServiceControlManager
                 try
                 {
                     if (!Control(service, line))
-                        Environment.Exit(0);
+                        _exit(0);
                 }
                 catch (Exception e)
                 {
@@ -114,7 +120,7 @@ namespace ServiceControlManager
                 }
             }
             service.Stop();
-            Environment.Exit(0);
+            _exit(0);
         }
     }
 }
