@@ -78,7 +78,8 @@ namespace LogonTimerService.Tests
         {
             get
             {
-                return string.Join("\n", new EventLog("Application").Entries.Cast<EventLogEntry>().Skip(logged)
+                EventLogEntryCollection entries = new EventLog("Application").Entries;
+                return string.Join("\n", Enumerable.Range(logged, entries.Count - logged).Select(i => entries[i])
                     .Where(e => e.Source == "LogonTimer").Select(e => e.Message));
             }
         }
