@@ -15,7 +15,7 @@ namespace ServiceControlManager
     public class Scm
     {
         const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-        const string AuditSource = "Microsoft Windows security auditing.";
+        public const string AuditSource = "Microsoft Windows security auditing.";
 
         private ServiceBase[] services;
 

@@ -51,7 +51,7 @@ namespace LogonTimerService.Tests
 
             Control("audit 4802 alice S-1-22-1-1000");
             Assert.Contains("User not in supervised list", WaitForLog(Exiting));
-            EventLog.WriteEntry("Microsoft Windows security auditing.", "Subject:\r\n\tSecurity ID:\t\tS-1-5-18",
+            EventLog.WriteEntry(ServiceControlManager.Scm.AuditSource, "Subject:\r\n\tSecurity ID:\t\tS-1-5-18",
                 EventLogEntryType.SuccessAudit, 4802);
             Assert.Contains("A valid user name cannot be found in screensaver event!", WaitForLog("A valid user name"));
 
