@@ -54,9 +54,8 @@ namespace LogonTimerService
                 StreamWriter SW;
                 string currentPath = getCurrentPath();
 
-                SW = new StreamWriter(currentPath + "LastSystemOff.txt");
-                SW.WriteLine(DateTime.Now.ToString("yyyy MMM dd - HH:mm:ss"));
-                SW.Close();
+                using (SW = new StreamWriter(currentPath + "LastSystemOff.txt"))
+                    SW.WriteLine(DateTime.Now.ToString("yyyy MMM dd - HH:mm:ss"));
                 EventLog.WriteEntry(EVENT_LOG_SRC, "Successfully wrote heartbeat time: " + DateTime.Now.ToString("yyyy MMM dd - HH:mm:ss"));
                 return true;
             }
@@ -335,10 +334,10 @@ namespace LogonTimerService
             EventLog.WriteEntry(EVENT_LOG_SRC, "Stopping service...",
                 System.Diagnostics.EventLogEntryType.Information,
                 (int)EVENTID.STOP);
+            timer1.Stop();
             MyUser.WriteUserInfo(users);
             users.Clear();
             
-            timer1.Stop();
             base.OnStop();
         }
 
@@ -628,7 +627,7 @@ namespace LogonTimerService
                 {
                     string email;
                     string content;
-                    FileInfo TestFile = new FileInfo("c:\\windows\\temp\\targetuser.txt");
+                    FileInfo TestFile = new FileInfo(getCurrentPath() + "targetuser.txt");
                     if (TestFile.Exists)
                     {
 

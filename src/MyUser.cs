@@ -80,10 +80,7 @@ namespace LogonTimerService {
             this.minRecessTime = mRT;
             this.dailyUsage = dU;
             this.sessionTime = sT;
-            if ((int)minRecessTime == 0)
-                this.RecessTime = -this.sessionTimeLimit - 1;
-            else
-                this.RecessTime = 0;
+            this.RecessTime = rT;
             this.ifCountUsage = false;
 
             EventLog.WriteEntry("LogonTimer", "new user created" + "\r\n" + "\t"

@@ -179,9 +179,8 @@ namespace LogonTimerService
 
             try
             {
-                pProcess = Process.GetProcessById(PID);
-                processHandle_2_SID(pProcess.Handle, out SID);
-                return true;
+                using (pProcess = Process.GetProcessById(PID))
+                    return processHandle_2_SID(pProcess.Handle, out SID);
             }
             catch
             {
@@ -229,7 +228,9 @@ namespace LogonTimerService
 
             ConvertStringSidToSid(stringSID, out Sid);
             _use = 0;
-            if (LookupAccountSid((string)null, Sid, name, ref nameLength, refdomainName, ref refdomainLength, out _use))
+            bool found = LookupAccountSid((string)null, Sid, name, ref nameLength, refdomainName, ref refdomainLength, out _use);
+            LocalFree(Sid);
+            if (found)
             {
                 return refdomainName.ToString() + @"\" + name.ToString();
             }

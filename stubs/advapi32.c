@@ -2,7 +2,8 @@
  * LogonTimer makes. A process handle is Mono 6.8's MonoW32Handle, whose process data starts
  * with the pid; the process's owner is the Uid in /proc/PID/status. Uid 0 is S-1-5-18,
  * NT AUTHORITY\SYSTEM; another uid is S-1-22-1-UID, HOSTNAME\login. A token is the owner's SID,
- * freed by the kernel32 stand-in's CloseHandle; strings are freed by its LocalFree. */
+ * freed by the kernel32 stand-in's CloseHandle; strings and the SIDs that
+ * ConvertStringSidToSid makes are freed by its LocalFree. */
 #include <errno.h>
 #include <pthread.h>
 #include <pwd.h>

@@ -8,14 +8,15 @@ namespace LogonTimerService.Tests
         const string Daemon = "daemon:120:60:15:7:30:0:Supervised User\n";
 
         [Theory]
-        [InlineData(20, 0)]
-        [InlineData(5, 30)]
-        public void StartCreditsMinutesSinceLastSystemOffAsRecess(int minutesOff, int sessionTime)
+        [InlineData(0, 20, 0)]
+        [InlineData(0, 5, 30)]
+        [InlineData(12, 5, 0)]
+        public void StartCreditsMinutesSinceLastSystemOffAsRecess(int savedRecess, int minutesOff, int sessionTime)
         {
-            Start(Daemon, minutesOff);
+            Start("daemon:120:60:15:7:30:" + savedRecess + ":Supervised User\n", minutesOff);
 
             MyUser daemon = User("daemon");
-            Assert.Equal(minutesOff, daemon.RecessTime);
+            Assert.Equal(savedRecess + minutesOff, daemon.RecessTime);
             Assert.Equal(sessionTime, daemon.sessionTime);
             Assert.Equal(7, daemon.dailyUsage);
             Assert.True(TimerRunning);
@@ -64,10 +65,15 @@ namespace LogonTimerService.Tests
         public void CustomCommand129SetsTheDailyLimitOfTheNamedUser(string id, int limit, string logged)
         {
             Start(Daemon, 5);
-            // Here the file is the one of that very name, backslashes and all, in the working directory.
-            File.WriteAllText(@"c:\windows\temp\targetuser.txt", id + "\n200\n");
-
+            // A file in the shared temp folder, which any user may write, is not read.
+            File.WriteAllText(@"c:\windows\temp\targetuser.txt", "daemon\n300\n");
             Control("control 129");
+            File.Delete(@"c:\windows\temp\targetuser.txt");
+            Assert.Equal(120, User("daemon").actualDailyUsageLimit);
+
+            File.WriteAllText(Dir + "targetuser.txt", id + "\n200\n");
+            Control("control 129");
+            File.Delete(Dir + "targetuser.txt");
 
             Assert.Equal(limit, User("daemon").actualDailyUsageLimit);
             Assert.Contains(logged, Log);
