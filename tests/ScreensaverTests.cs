@@ -8,18 +8,12 @@ namespace LogonTimerService.Tests
     {
         const string Desktop = @"HKEY_USERS\S-1-22-1-1\Control Panel\Desktop";
         const string Exiting = "Screensaver Exiting Status";
-
-        void StartCounting()
-        {
-            RunAsDaemon();
-            Start("daemon:120:60:15:10:0:0:Supervised User\n", 5);
-            Control("session SessionLogon 0");
-        }
+        const string Daemon = "daemon:120:60:15:10:0:0:Supervised User\n";
 
         [Fact]
         public void ScreensaverStartPausesCounting()
         {
-            StartCounting();
+            StartCounting(Daemon);
 
             Control("audit 4802 daemon S-1-22-1-1");
 
@@ -32,7 +26,7 @@ namespace LogonTimerService.Tests
         [InlineData("1", false)]
         public void ScreensaverDismissedAuthorizesOnlyWithoutPassword(string isSecure, bool counting)
         {
-            StartCounting();
+            StartCounting(Daemon);
             User("daemon").ifCountUsage = false;
             User("daemon").RecessTime = 3;
             Registry.SetValue(Desktop, "ScreenSaverIsSecure", isSecure);
@@ -47,7 +41,7 @@ namespace LogonTimerService.Tests
         [Fact]
         public void AnEntryWithNoKnownAccountIsLogged()
         {
-            StartCounting();
+            StartCounting(Daemon);
 
             Control("audit 4802 alice S-1-22-1-1000");
             Assert.Contains("User not in supervised list", WaitForLog(Exiting));

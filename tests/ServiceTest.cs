@@ -41,6 +41,16 @@ namespace LogonTimerService.Tests
             Scm.Start(service);
         }
 
+        /// <summary>
+        /// Starts with the user line and logs on session 0 as daemon, whose usage is then counted.
+        /// </summary>
+        protected void StartCounting(string userLine)
+        {
+            RunAsDaemon();
+            Start(userLine, 5);
+            Control("session SessionLogon 0");
+        }
+
         protected static void WriteLastSystemOff(int minutesAgo)
         {
             File.WriteAllText(LastOff, DateTime.Now.AddMinutes(-minutesAgo).ToString("yyyy MMM dd - HH:mm:ss") + "\n");

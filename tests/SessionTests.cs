@@ -40,9 +40,7 @@ namespace LogonTimerService.Tests
         [Fact]
         public void LockStopsCountingAndLogoffForgetsTheSession()
         {
-            RunAsDaemon();
-            Start("daemon:120:60:15:10:0:0:Supervised User\n", 5);
-            Control("session SessionLogon 0");
+            StartCounting("daemon:120:60:15:10:0:0:Supervised User\n");
 
             Control("session SessionLock 0");
             Assert.False(User("daemon").ifCountUsage);
@@ -77,9 +75,7 @@ namespace LogonTimerService.Tests
         [InlineData(40, 119, "Reason code: 7")]
         public void MinuteTickCountsWarnsAndLocks(int sessionTime, int dailyUsage, string message)
         {
-            RunAsDaemon();
-            Start("daemon:120:42:15:" + dailyUsage + ":" + sessionTime + ":0:Supervised User\n", 5);
-            Control("session SessionLogon 0");
+            StartCounting("daemon:120:42:15:" + dailyUsage + ":" + sessionTime + ":0:Supervised User\n");
 
             string shown = Shown(Tick);
 
