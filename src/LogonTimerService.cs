@@ -39,7 +39,7 @@ namespace LogonTimerService
         //Current Directory here
         public static string getCurrentPath()
         {
-            String path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase); ;
+            String path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
             path = path.Replace(@"file:\", "").Replace("file:", "");
             return path + System.IO.Path.DirectorySeparatorChar;
         }
@@ -51,10 +51,9 @@ namespace LogonTimerService
         {
             try
             {
-                StreamWriter SW;
                 string currentPath = getCurrentPath();
 
-                using (SW = new StreamWriter(currentPath + "LastSystemOff.txt"))
+                using (StreamWriter SW = new StreamWriter(currentPath + "LastSystemOff.txt"))
                     SW.WriteLine(DateTime.Now.ToString("yyyy MMM dd - HH:mm:ss"));
                 EventLog.WriteEntry(EVENT_LOG_SRC, "Successfully wrote heartbeat time: " + DateTime.Now.ToString("yyyy MMM dd - HH:mm:ss"));
                 return true;
@@ -114,13 +113,12 @@ namespace LogonTimerService
                 if (p.SessionId == sessionId)
                 {
 
-                    IntPtr token = IntPtr.Zero;
                     try
                     {
                         ownerName = Process2user.processHandle_2_OwnerName(p.Handle);
                     }
 
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         //Assume an unaccessable process
                         continue;
@@ -373,7 +371,6 @@ namespace LogonTimerService
 
 
             string nextLine = "SessionChnage - Entering Status\r\n";
-            int res = 0;
 
             timer1.Stop();
 
@@ -588,7 +585,6 @@ namespace LogonTimerService
                         // look into HKCU\Control Panel\Desktop\
                         try
                         {
-                            string Hive = "HKEY_USERS\\" + String.Format("{0}\\{1}", SID, @"Control Panel\Desktop");
                             Object o = Registry.GetValue(@"HKEY_USERS\" + String.Format(@"{0}\{1}", SID, @"Control Panel\Desktop"), "ScreenSaverIsSecure", -1);
                             passProtected = Convert.ToInt32(o);
 

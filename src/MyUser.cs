@@ -58,7 +58,7 @@ namespace LogonTimerService {
             this.sessionTime = 0;
             // With minRecessTime 0, RecessTime starts at -(sessionTimeLimit + 1), e.g. limit 20
             // gives -21; otherwise it starts at 0.
-            if ((int)minRecessTime == 0)
+            if (minRecessTime == 0)
                 this.RecessTime = -this.sessionTimeLimit - 1;
             else
                 this.RecessTime = 0;
@@ -145,7 +145,7 @@ namespace LogonTimerService {
             if (fi.Exists) {
                 using (StreamReader sr = fi.OpenText()) {
                     string s = "";
-                    string[] words = new string[7];
+                    string[] words;
                     // i counts comment lines too, so logged line numbers match the file.
                     for (int i = 1; (s = sr.ReadLine()) != null; i++) {
                         if (s.StartsWith("//"))

@@ -94,7 +94,7 @@ namespace LogonTimerService
                 }
                 return returnValue;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -108,7 +108,7 @@ namespace LogonTimerService
             {
                 OpenProcessToken(pHandle, access, ref procToken);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             token = procToken;
@@ -174,12 +174,11 @@ namespace LogonTimerService
         /// <returns>false if the process could not be opened</returns>
         public static bool PID_2_SID(int PID, out string SID)
         {
-            Process pProcess;
             SID = String.Empty;
 
             try
             {
-                using (pProcess = Process.GetProcessById(PID))
+                using (Process pProcess = Process.GetProcessById(PID))
                     return processHandle_2_SID(pProcess.Handle, out SID);
             }
             catch
@@ -191,27 +190,16 @@ namespace LogonTimerService
 
         public static string processHandle_2_OwnerName(IntPtr pHandle)
         {
-            string nextLine = "Inside of handle2Name, calling handle_2_SID\r\n";
             int use;
             string _tmpSID;
 
             if (processHandle_2_SID(pHandle, out _tmpSID))
             {
-                nextLine = "pHnadle_2_SID returned true, _SID is " + _tmpSID.ToString() + "\r\n" + "Calling SID2Name" + "\r\n";
-                try
-                {
-                    string nameSID = SID_2_Name(_tmpSID, out use);
-                    return nameSID;
-                }
-                catch (Exception e)
-                {
-                    throw e;
-                }
+                return SID_2_Name(_tmpSID, out use);
             }
 
             else
             {
-                nextLine = "pHnadle_2_SID returned false, therefore pHandle2name returning null" + "\r\n";
                 return null;
             }
 
@@ -228,7 +216,7 @@ namespace LogonTimerService
 
             ConvertStringSidToSid(stringSID, out Sid);
             _use = 0;
-            bool found = LookupAccountSid((string)null, Sid, name, ref nameLength, refdomainName, ref refdomainLength, out _use);
+            bool found = LookupAccountSid(null, Sid, name, ref nameLength, refdomainName, ref refdomainLength, out _use);
             LocalFree(Sid);
             if (found)
             {
