@@ -36,7 +36,7 @@ namespace LogonTimerService
         }
 
 
-        //Current Directory here
+        //Folder of the executable
         public static string getCurrentPath()
         {
             String path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
@@ -82,9 +82,9 @@ namespace LogonTimerService
                 FileInfo TestFile = new FileInfo(getCurrentPath() + "LastSystemOff.txt");
                 if (TestFile.Exists)
                 {
-                    using (StreamReader SW = TestFile.OpenText())
+                    using (StreamReader SR = TestFile.OpenText())
                     {
-                        lastSysOffTime = DateTime.ParseExact(SW.ReadLine(), "yyyy MMM dd - HH:mm:ss", null);
+                        lastSysOffTime = DateTime.ParseExact(SR.ReadLine(), "yyyy MMM dd - HH:mm:ss", null);
                         EventLog.WriteEntry(EVENT_LOG_SRC, "Successfully read lastSysOffTime: " + lastSysOffTime.ToLongTimeString());
                     }
                 }
@@ -621,18 +621,18 @@ namespace LogonTimerService
             {
                 try
                 {
-                    string email;
+                    string userId;
                     string content;
                     FileInfo TestFile = new FileInfo(getCurrentPath() + "targetuser.txt");
                     if (TestFile.Exists)
                     {
 
-                        using (StreamReader SW = TestFile.OpenText())
+                        using (StreamReader SR = TestFile.OpenText())
                         {
-                            email = SW.ReadLine();
-                            MyUser m_user = MyUser.getUser(email, users);
+                            userId = SR.ReadLine();
+                            MyUser m_user = MyUser.getUser(userId, users);
 
-                            content = SW.ReadLine();
+                            content = SR.ReadLine();
                             m_user.actualDailyUsageLimit = Convert.ToInt32(content);
                             EventLog.WriteEntry(EVENT_LOG_SRC, "user time changed to " + m_user.actualDailyUsageLimit,
                                 EventLogEntryType.Information,
