@@ -10,10 +10,7 @@ namespace LogonTimerService.Tests
         [Fact]
         public void LogonFindsTheSessionOwnerAndStartsCounting()
         {
-            RunAsDaemon();
-            Start("daemon:120:60:15:10:0:0:Supervised User\n", 5);
-
-            Control("session SessionLogon 0");
+            StartCounting("daemon:120:60:15:10:0:0:Supervised User\n");
 
             MyUser daemon = User("daemon");
             Assert.Equal(0, daemon.sessionID);
@@ -23,12 +20,12 @@ namespace LogonTimerService.Tests
         }
 
         [Theory]
-        [InlineData("daemon:120:60:15:120:0:0:Supervised User\n", 5, "Reason code: 7")]
-        [InlineData("daemon:120:60:15:10:60:0:Supervised User\n", 5, "Reason code: 8")]
-        public void LogonPastALimitIsRefusedAndLocked(string userLine, int minutesOff, string reason)
+        [InlineData("daemon:120:60:15:120:0:0:Supervised User\n", "Reason code: 7")]
+        [InlineData("daemon:120:60:15:10:60:0:Supervised User\n", "Reason code: 8")]
+        public void LogonPastALimitIsRefusedAndLocked(string userLine, string reason)
         {
             RunAsDaemon();
-            Start(userLine, minutesOff);
+            Start(userLine, 5);
 
             string shown = Shown(() => Control("session SessionLogon 0"));
 
